@@ -34,8 +34,6 @@ namespace Godot
         public static Vector3 operator *(float s, Vector3 a) => a * s;
         public static Vector3 operator /(Vector3 a, float s) => new Vector3(a.x / s, a.y / s, a.z / s);
 
-        public override string ToString() => $"({x}, {y}, {z})";
-
         internal N.Vector3 Numerics => new N.Vector3(x, y, z);
         internal static Vector3 From(N.Vector3 v) => new Vector3(v.X, v.Y, v.Z);
     }
