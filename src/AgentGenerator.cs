@@ -27,7 +27,8 @@ public class AgentGenerator : Node
         AgentCount = (int)sync.Get("nb_agents");
         AgentType = (string)sync.Get("agent_type");
 
-        // Only these two agent types pick a prefab; any other value leaves prefabPath unset.
+        // Only these two agent types pick a prefab; any other value leaves prefabPath unset and
+        // loads no agent.
         if (AgentType == "countbased")
         {
             prefabPath = "res://Prefabs/ExplorationAgent.tscn";
@@ -39,6 +40,7 @@ public class AgentGenerator : Node
         else
         {
             GD.Print("Not loading any agent");
+            AgentCount = 0;
         }
 
         AgentPrefab = GD.Load<PackedScene>(prefabPath);
@@ -79,6 +81,8 @@ public class AgentGenerator : Node
 
     public override void _Input(InputEvent @event)
     {
+        // With no agents there is none to switch to, kill or draw.
+        if (agents.Length == 0) return;
         if (@event.IsActionPressed(prevAgentAction))
         {
             // Debug rays are turned off on the agent being left so only the followed agent draws

@@ -211,10 +211,11 @@ public class AugmentedExplorationAgent : GodotAgent
         return _done;
     }
 
-    // Clears the done flag.
+    // Clears the done flag and starts the next episode.
     public override void set_done_false()
     {
         _done = false;
+        reset();
     }
 
     // Switching to the model disables the player input.
@@ -227,7 +228,7 @@ public class AugmentedExplorationAgent : GodotAgent
     }
 
     /// <summary>
-    /// Called only from _Ready in this class. It draws the next spawn point from the shared
+    /// Called from _Ready and set_done_false. It draws the next spawn point from the shared
     /// MapLoader and lifts the character 1 unit above it.
     /// </summary>
     protected void reset()
@@ -430,8 +431,8 @@ public class AugmentedExplorationAgent : GodotAgent
                 nb_visited++;
             }
         }
-        // Percentage of visited cells, with 576 as the denominator.
-        float coverage = (float)nb_visited / 576f * 100f;
+        // Percentage of visited cells, out of the 25 by 25 cells within the fail bounds.
+        float coverage = (float)nb_visited / 625f * 100f;
 
         float[] position = new float[3];
         // Reports the raw global position, not the snapped one.

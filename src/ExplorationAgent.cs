@@ -209,10 +209,11 @@ public class ExplorationAgent : GodotAgent
         return _done;
     }
 
-    // Clears the done flag.
+    // Clears the done flag and starts the next episode.
     public override void set_done_false()
     {
         _done = false;
+        reset();
     }
 
     // Switching to the model disables the player input.
@@ -225,7 +226,7 @@ public class ExplorationAgent : GodotAgent
     }
 
     /// <summary>
-    /// Called only from _Ready in this class. It draws the next spawn point from the shared
+    /// Called from _Ready and set_done_false. It draws the next spawn point from the shared
     /// MapLoader and lifts the character 1 unit above it.
     /// </summary>
     protected void reset()
@@ -399,8 +400,8 @@ public class ExplorationAgent : GodotAgent
                 nb_visited++;
             }
         }
-        // Percentage of visited cells, with 576 as the denominator.
-        float coverage = (float)nb_visited / 576f * 100f;
+        // Percentage of visited cells, out of the 25 by 25 cells within the fail bounds.
+        float coverage = (float)nb_visited / 625f * 100f;
 
         float[] position = new float[3];
         ObserveVector3(position, 0, motion.GlobalTransform.origin);

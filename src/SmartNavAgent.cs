@@ -196,9 +196,11 @@ public class SmartNavAgent : GodotAgent
         return _done;
     }
 
+    // Clears the done flag and starts the next episode.
     public override void set_done_false()
     {
         _done = false;
+        reset();
     }
 
     public int GetObsSize()

@@ -137,7 +137,7 @@ public class SmartNavMotion : KinematicBody
 
         // Snapping is disabled while falling, so a fresh jump is not pulled back onto the floor.
         var groundedSnap = currentMotion == MotionState.Falling ? Vector3.Zero : Vector3.Down;
-        MoveAndSlideWithSnap(characterVelocity, groundedSnap, Vector3.Up, 
+        characterVelocity = MoveAndSlideWithSnap(characterVelocity, groundedSnap, Vector3.Up, 
             true, 4, 0.785398f, true);
 
         if (IsOnFloor())
@@ -188,6 +188,7 @@ public class SmartNavMotion : KinematicBody
 
     private float[] modelAction = new float[4];
     private float[] humanAction = new float[4];
+    private bool jumpPressed;
     private bool playerInputEnabled = true;
 
     public void DisablePlayerInput()
@@ -218,10 +219,13 @@ public class SmartNavMotion : KinematicBody
         time_step += 1;
         if (playerInputEnabled)
         {
-            // Human input is sampled every action_repeat physics frames and held in between.
+            // Human input is sampled every action_repeat physics frames and held in between. A
+            // jump pressed in between is kept for the next sample.
+            jumpPressed |= Input.IsActionJustPressed("jump");
             if (time_step % action_repeat == 0) 
             {
-                humanAction[0] = Input.IsActionJustPressed("jump") ? 1 : 0;
+                humanAction[0] = jumpPressed ? 1 : 0;
+                jumpPressed = false;
                 humanAction[1] = Input.GetActionStrength("forward") - Input.GetActionStrength("back");
                 humanAction[2] = Input.GetActionStrength("ccw") - Input.GetActionStrength("cw");
                 humanAction[3] = Input.GetActionStrength("right") - Input.GetActionStrength("left");

@@ -39,8 +39,11 @@ public class WaterReaction : Node
 
     public void _on_GroundDetector_body_exited(Node body)
     {
-        // Leaving any body stops the countdown, whether or not that body is water.
-        DeathTimer.Stop();
+        // Only leaving water stops the countdown: the land's exit may come after the water's entry.
+        if (body.IsInGroup("water") || body.GetParent().IsInGroup("water"))
+        {
+            DeathTimer.Stop();
+        }
     }
 
     public void _on_timer_timeout()

@@ -28,7 +28,7 @@ public class AgentTests
         Assert.Equal(1 / Mathf.Sqrt(2), RewardOfStep(tree, agent), 4);
         Assert.Equal(1 / Mathf.Sqrt(3), RewardOfStep(tree, agent), 4);
         Assert.Equal(192 + 21, agent.Obs().Length);
-        Assert.Equal(100f / 576, agent.Info("coverage"), 4);
+        Assert.Equal(100f / 625, agent.Info("coverage"), 4);
         Assert.Equal(agent.Position().z, agent.Info("_pos", 2));
         Assert.False(agent.get_done());
     }
@@ -43,7 +43,7 @@ public class AgentTests
         Assert.Equal(0, RewardOfStep(tree, agent));
         agent.Place(10, 0.001f, -30);
         Assert.Equal(1, RewardOfStep(tree, agent));
-        Assert.Equal(200f / 576, agent.Info("coverage"), 4);
+        Assert.Equal(200f / 625, agent.Info("coverage"), 4);
     }
 
     [Theory]
@@ -65,7 +65,7 @@ public class AgentTests
     }
 
     [Fact]
-    public void Exploration_ends_when_killed_or_past_the_step_limit()
+    public void Exploration_ends_when_killed_or_past_the_step_limit_until_the_next_episode()
     {
         var tree = World.Build("--nb_agents=2");
         var killed = Still(tree);
@@ -76,6 +76,13 @@ public class AgentTests
         tree.Step();
         Assert.True(killed.get_done());
         Assert.True(old.get_done());
+
+        killed.set_done_false();
+        old.set_done_false();
+        tree.Step();
+        Assert.False(killed.get_done());
+        Assert.False(old.get_done());
+        Assert.Equal(60, killed.Position().x, 2);
     }
 
     [Theory]
@@ -115,7 +122,7 @@ public class AgentTests
     }
 
     [Fact]
-    public void SmartNav_loses_when_killed()
+    public void SmartNav_loses_when_killed_then_goes_on_to_the_next_pair()
     {
         var tree = World.Build("--agent_type=smartnav");
         var agent = (SmartNavAgent)Still(tree);
@@ -125,6 +132,11 @@ public class AgentTests
         Assert.True(RewardOfStep(tree, agent) < -1);
         Assert.True(agent.get_done());
         Assert.Equal(0, agent.Info("success_fail"));
+
+        agent.set_done_false();
+        tree.Step();
+        Assert.False(agent.get_done());
+        Assert.Equal(new[] { 60f, 0, -60 }, agent.get_info()["_goal"].Cast<float>());
     }
 
     [Fact]

@@ -32,8 +32,12 @@ public class HazardTests
         leaving.set_heuristic("model");
         staying.Place(25, 0.001f, -60);
         leaving.Place(25, 0.001f, -62);
+        tree.Step();
+        // The engine may report leaving the floor after entering the water.
+        var floor = tree.Root.GetNode("Spatial/MapLoader/demo/floor").GetChild<StaticBody>(0);
+        staying.Motion().GetNode("GroundDetector").EmitSignal("body_exited", floor);
 
-        tree.Step(170);
+        tree.Step(169);
         leaving.Place(15, 0.001f, -60);
         Assert.False(staying.get_done());
         tree.Step(20);

@@ -53,6 +53,18 @@ public class MotionTests
         Assert.InRange(highest, 4, 5);
         Assert.True(agent.Motion().IsOnFloor());
         Assert.Equal(0, agent.Position().y, 2);
+        Assert.Equal(0, agent.Motion().CharacterVelocity.y);
+    }
+
+    [Fact]
+    public void A_jump_pressed_between_samples_of_the_keys_is_kept_for_the_next()
+    {
+        var tree = World.Build("--nb_agents=1", "--action_repeat=4");
+        var agent = LandedAgent(tree);
+
+        // The keys were sampled at frame 60; the press comes in frame 61.
+        Hold(tree, "jump", 1);
+        Assert.True(HighestOver(tree, agent, 40) > 2);
     }
 
     [Fact]

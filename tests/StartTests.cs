@@ -12,9 +12,14 @@ public class StartTests
     [InlineData("smartnav", typeof(SmartNavAgent), 1)]
     public void Start_makes_the_agents_of_the_type_standing_on_the_spawns_in_turn(string type, Type agentType, int count)
     {
-        var tree = World.Build($"--agent_type={type}", "--nb_agents=4");
-        tree.Step(60);
+        SceneTree tree = null;
+        var errors = World.Errors(() =>
+        {
+            tree = World.Build($"--agent_type={type}", "--nb_agents=4");
+            tree.Step(60);
+        });
 
+        Assert.Equal("", errors);
         var agents = tree.Agents();
         Assert.Equal(count, agents.Count);
         var spawns = new[] { (10, -10), (10, -60), (60, -100), (10, -10) };
@@ -30,12 +35,9 @@ public class StartTests
     [Fact]
     public void A_missing_map_stops_the_loader()
     {
-        var errors = new StringWriter();
-        Console.SetError(errors);
-        Start.Build("--map_name=nowhere", "--nb_agents=0");
-        Console.SetError(new StreamWriter(Console.OpenStandardError()) { AutoFlush = true });
+        var errors = World.Errors(() => Start.Build("--map_name=nowhere", "--nb_agents=0"));
 
-        Assert.Contains("map not found", errors.ToString());
+        Assert.Contains("map not found", errors);
     }
 
     [Fact]
@@ -62,6 +64,9 @@ public class StartTests
         tree.Step();
         Assert.True(agents[0].get_done());
         Assert.False(agents[1].get_done());
+        agents[0].set_done_false();
+        tree.Step();
+        Assert.False(agents[0].get_done());
 
         World.Press("free_cam");
         var cameraAt = camera.Translation;

@@ -46,4 +46,14 @@ static class World
     public static Vector3 Position(this GodotAgent agent) => agent.Motion().GlobalTransform.origin;
 
     public static float Info(this GodotAgent agent, string key, int index = 0) => (float)agent.get_info()[key][index];
+
+    // What the engine prints as errors while the action runs.
+    public static string Errors(Action action)
+    {
+        var errors = new StringWriter();
+        Console.SetError(errors);
+        try { action(); }
+        finally { Console.SetError(new StreamWriter(Console.OpenStandardError()) { AutoFlush = true }); }
+        return errors.ToString();
+    }
 }

@@ -36,7 +36,8 @@ namespace Godot
                 CollisionMask, co => co is StaticBody);
             onFloor = floor != null;
             Translation += new Vector3(step.x, onFloor ? floor.Value.position.y + SafeMargin - feet.y : step.y, step.z);
-            return linearVelocity;
+            // As the engine slides it along the floor, the velocity comes back without its fall.
+            return onFloor ? new Vector3(linearVelocity.x, 0, linearVelocity.z) : linearVelocity;
         }
     }
 
