@@ -69,11 +69,11 @@ public class SmartNavMotion : KinematicBody
     
     public void MoveAgent(float[] act, float deltaTime)
     {
-        jumpAction = (float)act[0] > 0 ? true : false;
+        jumpAction = act[0] > 0;
         // Forward is limited to [-0.66, 1.1] after scaling, so backing up is slower than going
         // forward.
-        forwardAction = Mathf.Clamp((float)act[1], -0.6f, 1f) * 1.1f;
-        rotateAction = (float)act[2];
+        forwardAction = Mathf.Clamp(act[1], -0.6f, 1f) * 1.1f;
+        rotateAction = act[2];
         strafeAction = act[3] * 0.6f;
         
         Vector3 frontBack = (-Transform.basis.z) * forwardAction;
