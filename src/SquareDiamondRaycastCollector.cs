@@ -62,7 +62,7 @@ public class SquareDiamondRaycastCollector : Node
         float verFOVRad = Mathf.Pi * verticalFovDeg / 180;
         
         // With squareSize 8 there are 15 rings (ids 0..14), so elevation steps are verFOV / 16.
-        int maxElevationAngleIndicesFromFront = (2 * (int)squareSize - 1);
+        int maxElevationAngleIndicesFromFront = (2 * squareSize - 1);
         float elevationStepRad = verFOVRad / (maxElevationAngleIndicesFromFront + 1);
         
         for (int i = 0; i < rayCount; i++)
@@ -85,19 +85,17 @@ public class SquareDiamondRaycastCollector : Node
 
             int numberOfCastersForCurrentElevationRing = elevationId + 1;
             if (elevationId + 1 > this.squareSize)
-                numberOfCastersForCurrentElevationRing = 2 * (int)squareSize - elevationId - 1;
+                numberOfCastersForCurrentElevationRing = 2 * squareSize - elevationId - 1;
 
             // Rays are spaced evenly across the horizontal FOV with a gap at each edge.
             float rayStepRad = horFOVRad / (numberOfCastersForCurrentElevationRing + 1);
             float azimuthAngle = -horFOVRad / 2 + (casterIndexOnRing + 1) * rayStepRad;
             float elevationAngle = -verFOVRad / 2 + (elevationId + 1) * elevationStepRad;
 
-            var ray_start = new Godot.Vector3(elevationAngle, azimuthAngle, 0);
-            var rayRotation = new Quat(ray_start);
-            var ray_end = (Godot.Vector3.Forward);
-            var n = rayRotation.Xform(ray_end);
+            var rayAngles = new Godot.Vector3(elevationAngle, azimuthAngle, 0);
+            var rayRotation = new Quat(rayAngles);
 
-            rayDirCache[i] = n;
+            rayDirCache[i] = rayRotation.Xform(Godot.Vector3.Forward);
         }
     }
 
@@ -128,7 +126,7 @@ public class SquareDiamondRaycastCollector : Node
     {
         var debugDraw = GetNode("/root/DebugDraw");
 
-        var bodyQuat =  (body.Transform).basis.RotationQuat();
+        var bodyQuat = body.Transform.basis.RotationQuat();
 
         for (int i = 0; i < rayCount; ++i)
         {
