@@ -1,5 +1,4 @@
 using Godot;
-using i64 = System.Int64;
 using TordaVik.MapGenerator;
 using System;
 
@@ -46,8 +45,7 @@ public class MapLoader : Spatial
         }
         if (map.HasValue)
         {
-            Node mapNode = map?.Map;
-            AddChild(mapNode);
+            AddChild(map.Value.Map);
         }
     }
 }
