@@ -432,7 +432,7 @@ public class AugmentedExplorationAgent : GodotAgent
             }
         }
         // Percentage of visited cells, out of the 25 by 25 cells within the fail bounds.
-        float coverage = (float)nb_visited / 625f * 100f;
+        float coverage = nb_visited / 625f * 100f;
 
         float[] position = new float[3];
         // Reports the raw global position, not the snapped one.

@@ -18,7 +18,7 @@ public class BuildingBlocksFactory : Godot.Node
             var resourcePaths = resourceName.Split('/');
             string mesh_name = resourcePaths[resourcePaths.Length - 1];
             var meshNameArray = mesh_name.Split('.');
-            string buildingName = meshNameArray[meshNameArray.Length - 2].ToString();
+            string buildingName = meshNameArray[meshNameArray.Length - 2];
             BlockMap[buildingName] = bm;
         }
     }

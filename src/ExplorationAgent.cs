@@ -401,7 +401,7 @@ public class ExplorationAgent : GodotAgent
             }
         }
         // Percentage of visited cells, out of the 25 by 25 cells within the fail bounds.
-        float coverage = (float)nb_visited / 625f * 100f;
+        float coverage = nb_visited / 625f * 100f;
 
         float[] position = new float[3];
         ObserveVector3(position, 0, motion.GlobalTransform.origin);

@@ -211,7 +211,7 @@ public class SmartNavAgent : GodotAgent
         }
 
         // Each ray contributes one value per channel.
-        int rayInputs = ray_collector.GetRayCount();;
+        int rayInputs = ray_collector.GetRayCount();
         int previousActionLength = previousAction.Length;
         
         // Layout: rays, goal distance, 3 vectors of 3, previous action, 2 motion flags, progress,
